@@ -1,0 +1,3 @@
+namespace NetInfoTray;
+
+internal readonly record struct Throughput(double Down, double Up);
