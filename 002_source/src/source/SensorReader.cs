@@ -19,7 +19,7 @@ internal sealed class SensorReader : IDisposable
 	private const float MinValid = 1f, MaxValid = 150f;
 	private readonly Computer _computer;
 	private readonly Action<string?> _progress;
-	private readonly IReadOnlySet<string> _skippedGroups;
+	private readonly ISet<string> _skippedGroups;
 	private readonly Dictionary<string, string> _mainSensors = [];
 	private bool _opened;
 	public static readonly string[] Groups =
@@ -28,7 +28,7 @@ internal sealed class SensorReader : IDisposable
 	];
 
 	/// <param name="progress">Called with each step of a read, and with null when the read is done.</param>
-	public SensorReader(IReadOnlySet<string> skippedGroups, Action<string?> progress)
+	public SensorReader(ISet<string> skippedGroups, Action<string?> progress)
 	{
 		_progress = progress;
 		_skippedGroups = skippedGroups;
@@ -163,7 +163,7 @@ internal sealed class SensorReader : IDisposable
 		}
 	}
 
-	private static float? Finite(float? value) => value is float number && float.IsFinite(number) ? number : null;
+	private static float? Finite(float? value) => value is float number && !float.IsNaN(number) && !float.IsInfinity(number) ? number : null;
 	private static bool IsValid(float? value)
 	{
 		return value is >= MinValid and <= MaxValid;

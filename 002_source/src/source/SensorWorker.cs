@@ -29,8 +29,7 @@ internal static class SensorWorker
 		int index = Array.IndexOf(args, SkipArg);
 		if (index >= 0 && index + 1 < args.Length)
 		{
-			skip.UnionWith(args[index + 1].Split(
-				',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
+			skip.UnionWith(args[index + 1].Split(',').Select(group => group.Trim()).Where(group => group.Length > 0));
 		}
 
 		var utf8 = new UTF8Encoding(false);
