@@ -104,7 +104,6 @@ internal sealed class HwmonChip : IHardware
             _ => HardwareType.Motherboard,
         };
         Identifier = new Identifier(Path.GetFileName(folder));
-        Update();
     }
 
     public string Name { get; }

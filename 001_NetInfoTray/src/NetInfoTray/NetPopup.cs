@@ -103,7 +103,7 @@ internal sealed class NetPopup : Form
         StartPosition = FormStartPosition.Manual;
         AutoScaleMode = AutoScaleMode.None;
         ShowInTaskbar = false;
-        Text = PopupLayout.Title(LayoutRole.Network, "NetInfoTray");
+        Text = PopupLayout.Title(LayoutWeight, "NetInfoTray");
         PopupZOrder.KeepOnTop(this);
         ApplyTheme(IsSystemLightTheme());
         SetStyle(
