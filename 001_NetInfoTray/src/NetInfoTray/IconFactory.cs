@@ -76,23 +76,7 @@ internal static class IconFactory
         return bitmap;
     }
 
-    internal static GraphicsPath RoundedRect(RectangleF r, float radius)
-    {
-        float d = Math.Min(radius * 2f, Math.Min(r.Width, r.Height));
-        var path = new GraphicsPath();
-        if (d <= 0f)
-        {
-            path.AddRectangle(r);
-            return path;
-        }
-
-        path.AddArc(r.X, r.Y, d, d, 180f, 90f);
-        path.AddArc(r.Right - d, r.Y, d, d, 270f, 90f);
-        path.AddArc(r.Right - d, r.Bottom - d, d, d, 0f, 90f);
-        path.AddArc(r.X, r.Bottom - d, d, d, 90f, 90f);
-        path.CloseFigure();
-        return path;
-    }
+    internal static GraphicsPath RoundedRect(RectangleF r, float radius) => ProcInfoTray.IconFactory.RoundedRect(r, radius);
 
     [DllImport("user32.dll", SetLastError = true)]
     private static extern bool DestroyIcon(nint hIcon);

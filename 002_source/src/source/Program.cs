@@ -6,6 +6,21 @@ namespace TempInfoTray;
 internal static partial class Program
 {
 	public const string RestartedArg = "--restarted";
+
+	/// Waits up to ten seconds for a previous instance to release the mutex;
+	/// an abandoned mutex counts as acquired.
+	private static bool WaitForPreviousInstance(System.Threading.Mutex mutex)
+	{
+		try
+		{
+			return mutex.WaitOne(TimeSpan.FromSeconds(10));
+		}
+		catch (System.Threading.AbandonedMutexException)
+		{
+			return true;
+		}
+	}
+
 	private const string MutexName = @"Local\TrayTools.TempInfoTray";
 	private static readonly TimeSpan AnswerTimeout = TimeSpan.FromSeconds(10);
 
@@ -46,17 +61,23 @@ internal static partial class Program
 		}
 
 		using var monitor = new TemperatureMonitor(Application.ExecutablePath, AnswerTimeout);
-		using var tray = new TrayHost("TempInfoTray", IconFactory.CreateIcon, popup, popup.ShowNear, popup.Hide,
+		TrayHost? tray = null;
+		using var host = tray = new TrayHost("TempInfoTray", IconFactory.CreateIcon, popup, popup.ShowNear, popup.Hide,
 			pinned => popup.Pinned = pinned, () => popup.IsDraggingScrollbar, () =>
 			{
 				if (monitor.Poll())
 				{
 					popup.SetSensors(monitor.Sensors);
+					// Not while the menu is open, and not as it opens: Mono places it by its old size.
+					if (tray is { Menu.Visible: false })
+					{
+						ShowReadings(tray.Menu, monitor.Readings);
+					}
 				}
 				popup.SetStatus(monitor.Status);
 			}, 2000);
 		popup.CloseRequested += (_, _) => tray.SetPinned(false);
-		AddMenu(tray, monitor);
+		AddMenu(tray);
 		Application.Run();
 		mutex.ReleaseMutex();
 	}
@@ -65,8 +86,8 @@ internal static partial class Program
 	/// the single-instance lock; <paramref name="wait"/> waits for a previous instance.
 	static partial void HoldInstanceLock(bool wait, ref bool owned);
 
-	/// The readings by category, "Start at sign-in" and "Restart as administrator", above Exit.
-	private static void AddMenu(TrayHost tray, TemperatureMonitor monitor)
+	/// "Start at sign-in" and "Restart as administrator", above Exit.
+	private static void AddMenu(TrayHost tray)
 	{
 		var signIn = new ToolStripMenuItem("Start at sign-in");
 		signIn.Click += (_, _) =>
@@ -98,53 +119,45 @@ internal static partial class Program
 			}
 		};
 
-		ContextMenuStrip menu = tray.Menu;
-		menu.Items.Insert(0, signIn);
-		menu.Items.Insert(1, restart);
-		menu.Items.Insert(2, new ToolStripSeparator());
-		var categories = new List<ToolStripItem>();
-		menu.Opening += (_, _) =>
-		{
-			categories.ForEach(menu.Items.Remove);
-			categories.Clear();
-			foreach (var group in monitor.Readings.GroupBy(reading => reading.Category).OrderBy(group => group.Key))
-			{
-				var submenu = new ToolStripMenuItem(group.Key switch
-				{
-					SensorCategory.Cpu => "CPU",
-					SensorCategory.Gpu => "GPU",
-					var category => category.ToString(),
-				});
-				foreach (SensorReading reading in group)
-				{
-					submenu.DropDownItems.Add($"{reading.Name}  ·  {reading.Detail}  ·  "
-						+ (reading.Value is float value ? $"{value:0.0}°C" : "—"));
-				}
-				categories.Add(submenu);
-			}
-			if (categories.Count > 0)
-			{
-				categories.Add(new ToolStripSeparator());
-			}
-			for (int i = 0; i < categories.Count; i++)
-			{
-				menu.Items.Insert(i, categories[i]);
-			}
-			signIn.Checked = StartupRegistration.IsEnabled;
-		};
+		tray.Menu.Items.Insert(0, signIn);
+		tray.Menu.Items.Insert(1, restart);
+		tray.Menu.Items.Insert(2, new ToolStripSeparator());
+		tray.Menu.Opening += (_, _) => signIn.Checked = StartupRegistration.IsEnabled;
 	}
 
-	/// Waits up to ten seconds for a previous instance to release the mutex;
-	/// an abandoned mutex counts as acquired.
-	private static bool WaitForPreviousInstance(System.Threading.Mutex mutex)
+	/// Lists the readings at the top of the menu, one submenu per category, each row with the
+	/// reading's name, detail and temperature.
+	private static void ShowReadings(ContextMenuStrip menu, IReadOnlyList<SensorReading> readings)
 	{
-		try
+		while (menu.Items[0].Tag is nameof(ShowReadings))
 		{
-			return mutex.WaitOne(TimeSpan.FromSeconds(10));
+			menu.Items.RemoveAt(0);
 		}
-		catch (System.Threading.AbandonedMutexException)
+
+		var items = new List<ToolStripItem>();
+		foreach (var group in readings.GroupBy(reading => reading.Category).OrderBy(group => group.Key))
 		{
-			return true;
+			var submenu = new ToolStripMenuItem(group.Key switch
+			{
+				SensorCategory.Cpu => "CPU",
+				SensorCategory.Gpu => "GPU",
+				var category => category.ToString(),
+			});
+			foreach (SensorReading reading in group)
+			{
+				submenu.DropDownItems.Add($"{reading.Name}  ·  {reading.Detail}  ·  "
+					+ (reading.Value is float value ? $"{value:0.0}°C" : "—"));
+			}
+			items.Add(submenu);
+		}
+		if (items.Count > 0)
+		{
+			items.Add(new ToolStripSeparator());
+		}
+		for (int i = 0; i < items.Count; i++)
+		{
+			items[i].Tag = nameof(ShowReadings);
+			menu.Items.Insert(i, items[i]);
 		}
 	}
 }
