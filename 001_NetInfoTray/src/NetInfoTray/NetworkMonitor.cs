@@ -56,7 +56,7 @@ internal sealed class NetworkMonitor(params NetworkInterfaceType[] types)
                 adapter.Description,
                 adapter.NetworkInterfaceType == NetworkInterfaceType.Wireless80211 ? "Wi-Fi" : "Ethernet",
                 adapter.OperationalStatus == OperationalStatus.Up,
-                SpeedOf(adapter),
+                Math.Max(0, adapter.Speed), // -1 where it is unknown
                 adapter.GetIPProperties().UnicastAddresses
                     .Where(address => address.Address.AddressFamily == AddressFamily.InterNetwork)
                     .Select(address => address.Address.ToString())
@@ -89,17 +89,5 @@ internal sealed class NetworkMonitor(params NetworkInterfaceType[] types)
 
         _counters[id] = (received, sent, now, last.History);
         return (current, last.History.ToArray());
-    }
-
-    private static long SpeedOf(NetworkInterface adapter)
-    {
-        try
-        {
-            return Math.Max(0, adapter.Speed);
-        }
-        catch (Exception ex) when (ex is NetworkInformationException or IOException or PlatformNotSupportedException)
-        {
-            return 0; // not reported for this adapter
-        }
     }
 }
