@@ -71,7 +71,7 @@ internal static class PopupLayout
             title.Clear();
             GetWindowText(window, title, title.Capacity);
             string text = title.ToString();
-            int end = text.IndexOf(' ', TitlePrefix.Length);
+            int end = text.StartsWith(TitlePrefix, StringComparison.Ordinal) ? text.IndexOf(' ', TitlePrefix.Length) : -1;
             if (text.StartsWith(TitlePrefix, StringComparison.Ordinal) && end > 0
                 && int.TryParse(text.Substring(TitlePrefix.Length, end - TitlePrefix.Length), out int weight))
             {
