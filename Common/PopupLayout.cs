@@ -72,7 +72,7 @@ internal static class PopupLayout
             GetWindowText(window, title, title.Capacity);
             string text = title.ToString();
             int end = text.StartsWith(TitlePrefix, StringComparison.Ordinal) ? text.IndexOf(' ', TitlePrefix.Length) : -1;
-            if (text.StartsWith(TitlePrefix, StringComparison.Ordinal) && end > 0
+            if (end > 0
                 && int.TryParse(text.Substring(TitlePrefix.Length, end - TitlePrefix.Length), out int weight))
             {
                 cards.Add((window, weight));
