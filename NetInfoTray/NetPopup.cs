@@ -189,7 +189,7 @@ internal sealed class NetPopup : Form
         Invalidate();
     }
 
-    public void Hide() => CardAnimation.SlideOutAndHide(this, () => base.Hide());
+    public new void Hide() => CardAnimation.SlideOutAndHide(this, () => base.Hide());
 
     public void ShowNear(Point anchor)
     {
@@ -265,7 +265,7 @@ internal sealed class NetPopup : Form
         _contentHeight = _adapters.Count == 0 ? S(EmptyRowHeight) : S(_adapters.Sum(a => RowHeight(a)) - RowGap); // one gap less than rows
         int chrome = S(54f); // header above the viewport plus bottom padding, at 96 DPI
         int screenRoom = Screen.FromPoint(_anchor).WorkingArea.Height - 16 - chrome;
-        _viewportHeight = Math.Max(S(30f), Math.Min(S(PopupLayout.StandardHeight96) - chrome, screenRoom));
+        _viewportHeight = Math.Max(S(EmptyRowHeight), Math.Min(S(PopupLayout.StandardHeight96) - chrome, screenRoom));
         _scrollOffset = Math.Clamp(_scrollOffset, 0, MaxScroll);
         Size size = new(S(BaseWidth), chrome + _viewportHeight);
         if (size == Size)
@@ -501,7 +501,7 @@ internal sealed class NetPopup : Form
                     TextRenderer.DrawText(g, "No IPv4 address", meta, ipv4TextRect, DimTextColor, BackgroundColor, TextFlags | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
                 }
 
-                Rectangle graphRect = new(contentLeft, thisTop + S(60), rowWidth, S(36));
+                Rectangle graphRect = new(contentLeft, thisTop + S(GraphTop), rowWidth, S(GraphHeight));
                 DrawThroughputGraph(g, graphRect, adapter.History, graphLabel);
             }
         }
@@ -557,25 +557,25 @@ internal sealed class NetPopup : Form
             scale = Math.Max(scale, Math.Max(t.Down, t.Up));
         }
 
-        float barWidth = (float)rect.Width / GraphTop;
+        float barWidth = (float)rect.Width / NetworkMonitor.HistoryLength;
         float fill = Math.Max(1, barWidth - Math.Max(1, S(1)));  // 1 design px gap between the 60 bar columns
-        int count = Math.Min(history.Count, GraphTop);
-        int firstColumn = GraphTop - count;
+        int count = Math.Min(history.Count, NetworkMonitor.HistoryLength);
+        int firstColumn = NetworkMonitor.HistoryLength - count;
         using SolidBrush downBrush = new(DownColor);
         using SolidBrush upBrush = new(UpColor);
         for (int i = 0; i < count; i++)
         {
             Throughput sample = history[history.Count - count + i];
             float x = rect.Left + ((firstColumn + i) * barWidth);
-            float downUp = (float)(sample.Down / scale * half);
-            float upUp = (float)(sample.Up / scale * half);
-            if (downUp >= 0.5f)
+            float downHeight = (float)(sample.Down / scale * half);
+            float upHeight = (float)(sample.Up / scale * half);
+            if (downHeight >= 0.5f)
             {
-                g.FillRectangle(downBrush, x, centerY - downUp, fill, downUp);
+                g.FillRectangle(downBrush, x, centerY - downHeight, fill, downHeight);
             }
-            if (upUp >= 0.5f)
+            if (upHeight >= 0.5f)
             {
-                g.FillRectangle(upBrush, x, centerY + 1, fill, upUp);
+                g.FillRectangle(upBrush, x, centerY + 1, fill, upHeight);
             }
         }
 

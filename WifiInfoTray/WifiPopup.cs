@@ -17,7 +17,7 @@ internal sealed class WifiPopup : Form
     private const int GraphTop = 60;
     private const int GraphHeight = 36;
     private const int ConnectedRowHeight = GraphTop + GraphHeight + RowGap; // 108
-    private const int DisconnectedRowHeight = 3 * LineHeight + RowGap;      // 50
+    private const int DisconnectedRowHeight = 3 * LineHeight + RowGap;      // 66
     private const int EmptyRowHeight = 30;
 
     private const int ScrollbarWidth = 6;
@@ -172,7 +172,7 @@ internal sealed class WifiPopup : Form
         Invalidate();
     }
 
-    public void Hide()
+    public new void Hide()
     {
         // Short fade-out, then park it at the tray (the KeepOnTop hook disappeared with the
         // window, so it has to be re-established on every re-show).
@@ -415,9 +415,8 @@ internal sealed class WifiPopup : Form
         using var statusFont = new Font("Segoe UI", 12f * Dpi, FontStyle.Regular, GraphicsUnit.Pixel);
         using var speedFont = new Font("Segoe UI", 10.5f * Dpi, FontStyle.Regular, GraphicsUnit.Pixel);
 
-        var w = Width;
         var pad = S(Pad);
-        var innerWidth = w - 2 * pad;
+        var innerWidth = Width - 2 * pad;
         var contentWidth = innerWidth; // text width of rows, minus space for scrollbar
 
         // Left-align the title and right-align the count against the same horizontal bounds.
@@ -462,8 +461,8 @@ internal sealed class WifiPopup : Form
         }
 
         var connectedReadable = Readable(ConnectedColor);
-        var lowRateReadable = Readable(DownColor);
-        var highRateReadable = Readable(UpColor);
+        var downReadable = Readable(DownColor);
+        var upReadable = Readable(UpColor);
 
         if (CanScroll)
         {
@@ -518,7 +517,7 @@ internal sealed class WifiPopup : Form
             var speedWidth = speed.Length == 0
                 ? 0
                 : TextRenderer.MeasureText(g, speed, speedFont,  Size.Empty, TextFormatFlags.NoPadding | TextFormatFlags.PreserveGraphicsClipping | TextFormatFlags.VerticalCenter | TextFormatFlags.Right | TextFormatFlags.NoPrefix).Width;
-            var detailRect = new Rectangle(pad, cardTop + S(18 + 2), contentWidth, S(LineHeight - 2));
+            var detailRect = new Rectangle(pad, cardTop + S(LineHeight + 2), contentWidth, S(LineHeight - 2));
             TextRenderer.DrawText(
                 g,
                 adapter.Description,
@@ -560,7 +559,7 @@ internal sealed class WifiPopup : Form
                     upText,
                     speedFont,
                     upRect,
-                    highRateReadable,
+                    upReadable,
                     BackgroundColor,
                     TextFormatFlags.NoPadding | TextFormatFlags.PreserveGraphicsClipping | TextFormatFlags.VerticalCenter | TextFormatFlags.Right | TextFormatFlags.NoPrefix);
 
@@ -569,7 +568,7 @@ internal sealed class WifiPopup : Form
                     downText,
                     speedFont,
                     downRect,
-                    lowRateReadable,
+                    downReadable,
                     BackgroundColor,
                     TextFormatFlags.NoPadding | TextFormatFlags.PreserveGraphicsClipping | TextFormatFlags.VerticalCenter | TextFormatFlags.Right | TextFormatFlags.NoPrefix);
 
@@ -662,17 +661,17 @@ internal sealed class WifiPopup : Form
             scale = Math.Max(scale, Math.Max(point.Down, point.Up));
         }
 
-        var pitch = rect.Width / (float)GraphTop;
+        var pitch = rect.Width / (float)NetworkMonitor.HistoryLength;
         var barWidth = Math.Max(1f, pitch - Math.Max(1f, S(1f)));
-        var firstSlot = Math.Min(history.Count, GraphTop);
-        var leftGap = GraphTop - firstSlot;
+        var count = Math.Min(history.Count, NetworkMonitor.HistoryLength);
+        var leftGap = NetworkMonitor.HistoryLength - count;
         using var downBrush = new SolidBrush(DownColor);
         using var upBrush = new SolidBrush(UpColor);
         // Each bar is its own rectangle so each edge is pixel-snapped the same way; smoothing
         // off here gives the same hard bars regardless of how the run rounds to integers.
-        for (var index = 0; index < firstSlot; index++)
+        for (var index = 0; index < count; index++)
         {
-            var point = history[history.Count - firstSlot + index];
+            var point = history[history.Count - count + index];
             var x = rect.Left + (leftGap + index) * pitch;
             var downHeight = (float)(point.Down / scale * halfHeight);
             var upHeight = (float)(point.Up / scale * halfHeight);
