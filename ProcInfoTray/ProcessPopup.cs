@@ -339,7 +339,7 @@ internal sealed class ProcessPopup : Form
         for (int i = 0; i < _sample.Top.Count; i++)
         {
             ProcessUsage usage = _sample.Top[i];
-            int top = S(62 + i * 30);
+            int top = S(62 + i * RowHeight);
 
             var nameRect = new Rectangle(left, top, nameWidth, S(18f));
             TextRenderer.DrawText(g, usage.Name, rowFont, nameRect, TextColor, BackgroundColor,

@@ -169,7 +169,7 @@ internal sealed class TempPopup : Form
     }
 
     /// <summary>Slides the card away, then hides it.</summary>
-    public void Hide() => CardAnimation.SlideOutAndHide(this, base.Hide);
+    public new void Hide() => CardAnimation.SlideOutAndHide(this, base.Hide);
 
     /// <summary>Shows the card next to a tray anchor point, back in the resting state.</summary>
     public void ShowNear(Point anchor)
@@ -476,7 +476,7 @@ internal sealed class TempPopup : Form
         if (celsius <= 70f)
             return Lerp(CoolColor, WarmColor, (celsius - 45) / 25);
         if (celsius <= GraphMinTop)
-            return Lerp(WarmColor, HotColor, (celsius - 70) / GraphMin);
+            return Lerp(WarmColor, HotColor, (celsius - 70) / 20);
         return HotColor;
     }
 
