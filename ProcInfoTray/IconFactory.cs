@@ -84,21 +84,21 @@ internal static class IconFactory
         g.ScaleTransform(size / 32f, size / 32f);
 
         // Pale gray pins: short ticks around the tile on all four sides.
-        using (var dot = new SolidBrush(Color.FromArgb(214, 218, 226)))
+        using (var pinBrush = new SolidBrush(Color.FromArgb(214, 218, 226)))
         {
             for (int i = 0; i < 4; i++)
             {
                 float lo = 7.3f + i * 5.0f;
-                g.FillRectangle(dot, lo, 0.5f, 2.4f, 5f);    // top
-                g.FillRectangle(dot, lo, 26.5f, 2.4f, 5f);   // bottom
-                g.FillRectangle(dot, 0.5f, lo, 5f, 2.4f);    // left
-                g.FillRectangle(dot, 26.5f, lo, 5f, 2.4f);   // right
+                g.FillRectangle(pinBrush, lo, 0.5f, 2.4f, 5f);    // top
+                g.FillRectangle(pinBrush, lo, 26.5f, 2.4f, 5f);   // bottom
+                g.FillRectangle(pinBrush, 0.5f, lo, 5f, 2.4f);    // left
+                g.FillRectangle(pinBrush, 26.5f, lo, 5f, 2.4f);   // right
             }
         }
 
         // Dark tile.
         var tile = new RectangleF(4.5f, 4.5f, 23f, 23f);
-        using (GraphicsPath path = IconFactory.RoundedRect(tile, 3f))
+        using (GraphicsPath path = RoundedRect(tile, 3f))
         using (var tileBrush = new LinearGradientBrush(tile, Color.FromArgb(66, 72, 84), Color.FromArgb(30, 33, 40), 60f))
         using (var tilePen = new Pen(Color.FromArgb(214, 218, 226), 1.4f))
         {
@@ -108,27 +108,27 @@ internal static class IconFactory
 
         // Green CPU chip.
         var chip = new RectangleF(10f, 10f, 12f, 12f);
-        using (GraphicsPath path = IconFactory.RoundedRect(chip, 1.5f))
+        using (GraphicsPath path = RoundedRect(chip, 1.5f))
         using (var chipBrush = new LinearGradientBrush(chip, Color.FromArgb(90, 225, 120), Color.FromArgb(30, 150, 70), 60f))
         {
             g.FillPath(chipBrush, path);
         }
 
         // Blue disc over the chip's lower right corner.
-        var pinDot = new RectangleF(14.5f, 14.5f, 17f, 17f);
-        using (var mono = new LinearGradientBrush(pinDot, Color.FromArgb(64, 156, 255), Color.FromArgb(0, 92, 214), 90f))
-        using (var monoRing = new Pen(Color.White, 1.6f))
+        var disc = new RectangleF(14.5f, 14.5f, 17f, 17f);
+        using (var discBrush = new LinearGradientBrush(disc, Color.FromArgb(64, 156, 255), Color.FromArgb(0, 92, 214), 90f))
+        using (var discRing = new Pen(Color.White, 1.6f))
         {
-            g.FillEllipse(mono, pinDot);
-            g.DrawEllipse(monoRing, pinDot);
+            g.FillEllipse(discBrush, disc);
+            g.DrawEllipse(discRing, disc);
         }
 
         // Motherboard-style "reset switch": a small white dot with a tiny bar underneath it.
-        using (var sw = new SolidBrush(Color.White))
+        using (var switchBrush = new SolidBrush(Color.White))
         {
-            g.FillEllipse(sw, 21.4f, 17.4f, 3.2f, 3.2f);
-            using GraphicsPath bar = IconFactory.RoundedRect(new RectangleF(21.6f, 21.8f, 2.8f, 7.2f), 1f);
-            g.FillPath(sw, bar);
+            g.FillEllipse(switchBrush, 21.4f, 17.4f, 3.2f, 3.2f);
+            using GraphicsPath bar = RoundedRect(new RectangleF(21.6f, 21.8f, 2.8f, 7.2f), 1f);
+            g.FillPath(switchBrush, bar);
         }
 
         return bitmap;

@@ -20,8 +20,8 @@ internal static class IconFactory
 		nint handle = bitmap.GetHicon();
 		try
 		{
-			using Icon handled = Icon.FromHandle(handle);
-			return (Icon)handled.Clone();
+			using Icon fromHandle = Icon.FromHandle(handle);
+			return (Icon)fromHandle.Clone();
 		}
 		finally
 		{
@@ -44,36 +44,36 @@ internal static class IconFactory
 		graphics.ScaleTransform(size / 32f, size / 32f);
 
 		var outline = Color.FromArgb(30, 33, 40);
-		var bulb = Color.FromArgb(214, 218, 226);
+		var glass = Color.FromArgb(214, 218, 226);
 		var bulbBounds = new RectangleF(4.5f, 18.5f, 12f, 12f);
 		var stemBounds = new RectangleF(7.25f, 1.5f, 6.5f, 22f);
 
-		using var dark = new GraphicsPath(FillMode.Winding);
+		using var body = new GraphicsPath(FillMode.Winding);
 		using (GraphicsPath stem = RoundedRect(stemBounds, stemBounds.Width / 2f))
 		{
-			dark.AddPath(stem, false);
+			body.AddPath(stem, false);
 		}
 
-		dark.AddEllipse(bulbBounds);
-		using (var fill = new SolidBrush(bulb))
+		body.AddEllipse(bulbBounds);
+		using (var fill = new SolidBrush(glass))
 		using (var rim = new Pen(outline, 2.4f))
 		{
-			graphics.DrawPath(rim, dark);
-			graphics.FillPath(fill, dark);
+			graphics.DrawPath(rim, body);
+			graphics.FillPath(fill, body);
 		}
 
-		var thread = new RectangleF(9.25f, 8f, 2.5f, 15f);
-		RectangleF face = RectangleF.Inflate(bulbBounds, -2.4f, -2.4f);
+		var column = new RectangleF(9.25f, 8f, 2.5f, 15f);
+		RectangleF redBulb = RectangleF.Inflate(bulbBounds, -2.4f, -2.4f);
 		using (var red = new LinearGradientBrush(
 			new RectangleF(4f, 7f, 14f, 24f), Color.FromArgb(255, 150, 40),
 			Color.FromArgb(225, 40, 35), 90f))
-		using (GraphicsPath thermometer = RoundedRect(thread, thread.Width / 2f))
+		using (GraphicsPath columnPath = RoundedRect(column, column.Width / 2f))
 		{
-			graphics.FillPath(red, thermometer);
-			graphics.FillEllipse(red, face);
+			graphics.FillPath(red, columnPath);
+			graphics.FillEllipse(red, redBulb);
 		}
 
-		using Pen smoke = new(bulb, 1.6f) { StartCap = LineCap.Round, EndCap = LineCap.Round },
+		using Pen tickPen = new(glass, 1.6f) { StartCap = LineCap.Round, EndCap = LineCap.Round },
 			rimPen = new(outline, 3.4f) { StartCap = LineCap.Round, EndCap = LineCap.Round };
 		float[] ticks = [5f, 9.5f, 14f];
 		foreach (float y in ticks)
@@ -83,26 +83,25 @@ internal static class IconFactory
 
 		foreach (float y in ticks)
 		{
-			graphics.DrawLine(smoke, 16.5f, y, 20.5f, y);
+			graphics.DrawLine(tickPen, 16.5f, y, 20.5f, y);
 		}
 
-
-		var flame = new RectangleF(18.5f, 18.5f, 13f, 13f);
+		var badge = new RectangleF(18.5f, 18.5f, 13f, 13f);
 		using (var blue = new LinearGradientBrush(
-			flame, Color.FromArgb(64, 156, 255), Color.FromArgb(0, 92, 214),
+			badge, Color.FromArgb(64, 156, 255), Color.FromArgb(0, 92, 214),
 			90f))
 		using (var white = new Pen(Color.White, 1.4f))
 		{
-			graphics.FillEllipse(blue, flame);
-			graphics.DrawEllipse(white, flame);
+			graphics.FillEllipse(blue, badge);
+			graphics.DrawEllipse(white, badge);
 		}
 
-		using (var spark = new SolidBrush(Color.White))
+		using (var mark = new SolidBrush(Color.White))
 		{
-			graphics.FillEllipse(spark, 23.8f, 20.8f, 2.4f, 2.4f);
-			using GraphicsPath stroke = RoundedRect(
+			graphics.FillEllipse(mark, 23.8f, 20.8f, 2.4f, 2.4f);
+			using GraphicsPath markBar = RoundedRect(
 				new RectangleF(23.95f, 23.9f, 2.1f, 5.4f), .8f);
-			graphics.FillPath(spark, stroke);
+			graphics.FillPath(mark, markBar);
 		}
 
 		return bitmap;
