@@ -503,7 +503,7 @@ internal sealed class TempPopup : Form
         {
             var value = history[history.Count - count + i];
             if (float.IsNaN(value)) continue; // logging gap: no bar
-            var fill = (float)((Math.Clamp(value, GraphMin, ceiling) - GraphMin) / range);
+            var fill = (Math.Clamp(value, GraphMin, ceiling) - GraphMin) / range;
             var barHeight = Math.Max(1f, fill * rect.Height);
             using var bar = new SolidBrush(TempColor(value));
             g.FillRectangle(bar, rect.Left + (firstX + i) * barWidth, rect.Bottom - barHeight, drawWidth, barHeight);
@@ -511,7 +511,7 @@ internal sealed class TempPopup : Form
 
         if (sensor.Average is { } average)
         {
-            var avgY = rect.Bottom - (float)(Math.Clamp(average, GraphMin, ceiling) - GraphMin) / range * rect.Height;
+            var avgY = rect.Bottom - (Math.Clamp(average, GraphMin, ceiling) - GraphMin) / range * rect.Height;
             using var avgLine = new Pen(Color.FromArgb(200, TextColor)) { DashStyle = DashStyle.Dash };
             g.DrawLine(avgLine, rect.Left, avgY, rect.Right - 1, avgY);
         }
